@@ -29,6 +29,7 @@ namespace ixdaTia
             if (count > 1)
             {
                 Current.Shutdown();
+                return;
             }
 
             base.OnStartup(e);
