@@ -198,6 +198,11 @@ namespace ixdaTia
                         }
                         StartAuth(mess);
                     }
+                    if (action == "notifi")
+                    {
+                        var mess = (string)jo["mess"];
+                        SendNotifi(mess);
+                    }
                 }
 
                 if ((string)jo["login"] != null)

@@ -25,5 +25,31 @@ namespace ixdaTia.Tests
             Assert.Equal("1", connect.ZentavikStatus);
             Assert.Equal("yes", connect.isAuth);
         }
+
+        [Fact]
+        public void ActionsReachTheModelAndThePopup()
+        {
+            ZentavikModel.setStatus("status");
+            ServiceLink.Send(@"{""action"":""auth"",""token"":""""}");
+            ServiceLink.WaitFor(() => ZentavikModel.getStatus() == "auth");
+
+            ServiceLink.Send(@"{""action"":""counter"",""mess"":""42""}");
+            ServiceLink.WaitFor(() => ZentavikModel.getProp("counter") == "42");
+
+            ServiceLink.Send(@"{""action"":""notifi"",""mess"":""Site blocked""}");
+            ServiceLink.WaitFor(() => { lock (ServiceLink.Notifications) return ServiceLink.Notifications.Contains("Site blocked"); });
+
+            // Its getProfile call then reaches the Service Control Manager, which Mono lacks.
+            ServiceLink.Send(@"{""action"":""tokenSet""}");
+            ServiceLink.WaitFor(() => ZentavikModel.getStatus() == "status");
+        }
+
+        [Fact]
+        public void TextThatIsNotJsonIsIgnored()
+        {
+            ServiceLink.Send("not json {");
+            ServiceLink.Send(@"{""action"":""counter"",""mess"":""7""}");
+            ServiceLink.WaitFor(() => ZentavikModel.getProp("counter") == "7");
+        }
     }
 }
