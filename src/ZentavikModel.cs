@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Specialized;
+using System.Configuration;
 using System.Net;
 using Newtonsoft.Json;
 using System.Net.Http;
@@ -19,7 +20,8 @@ namespace ixdaTia
         public string zentavikTitle { get; set; }
         public string ZentavikLoginBox { get; set; }
         public string ZentavikDeviceNameBox { get; set; }
-        static string baseUrl = "https://info.filterservice.example";
+        static string baseUrl = ConfigurationManager.AppSettings["baseUrl"];
+        static string fallbackUrl = ConfigurationManager.AppSettings["fallbackUrl"];
         public event EventHandler ModelChange;
         static HttpClient client = new HttpClient();
         private static bool isAuth { get; set; }
@@ -131,7 +133,7 @@ namespace ixdaTia
             ZentavikLogger.appINFO.Debug("zentavikOnline");
             try
             {
-                HttpResponseMessage response = await client.GetAsync("https://info.filterservice.example");
+                HttpResponseMessage response = await client.GetAsync(baseUrl);
                 response.EnsureSuccessStatusCode();
                 var str = await response.Content.ReadAsStringAsync();
                 if (str != "")
@@ -156,7 +158,7 @@ namespace ixdaTia
             {
                 try
                 {
-                    HttpResponseMessage response = await client.GetAsync("http://203.0.113.10/index.php");
+                    HttpResponseMessage response = await client.GetAsync(fallbackUrl);
                     response.EnsureSuccessStatusCode();
                     var str = await response.Content.ReadAsStringAsync();
                     if (str != "")
