@@ -363,28 +363,9 @@ namespace ixdaTia
                         this.statusSiteTitle = "нет подключения";
                         this.statusSiteColor = "#FF0000";
                     }
-                    // This branch runs even when the check failed, so a missing HTTPS state
-                    // replaces "нет подключения" with the yellow limited title. With HTTPS
-                    // reported, the green link icon is shown although the site title says there is
-                    // no connection.
-                    if (!ZentavikModel.Instance.getIsHTTPS())
-                    {
-                        if (this.statusSiteTitle != "онлайн подключение ограничено")
-                        {
-                            this.statusSiteTitle = "онлайн подключение ограничено";
-                            this.statusSiteColor = "#ffff00";
-                        }
-                        this.showLinkOn = Visibility.Hidden;
-                        this.showLinkOff = Visibility.Hidden;
-                        this.showLinkYellow = Visibility.Visible;
-                    }
-                    else
-                    {
-                        this.showLinkOn = Visibility.Visible;
-                        this.showLinkOff = Visibility.Hidden;
-                        this.showLinkYellow = Visibility.Hidden;
-                    }
-
+                    this.showLinkOn = Visibility.Hidden;
+                    this.showLinkOff = Visibility.Visible;
+                    this.showLinkYellow = Visibility.Hidden;
                 }
             }
             // Service state is read on every tick, independent of the online check above. Titles
