@@ -116,6 +116,7 @@ namespace NamedPipeWrapper
         private readonly string _pipeName;
         private readonly List<NamedPipeConnection<T, T>> _connections = new List<NamedPipeConnection<T, T>>();
         private readonly CancellationTokenSource _stop = new CancellationTokenSource();
+        private NamedPipeServerStream _pending;
 
         public event ConnectionEventHandler<T, T> ClientConnected;
         public event ConnectionEventHandler<T, T> ClientDisconnected;
@@ -140,7 +141,7 @@ namespace NamedPipeWrapper
                 NamedPipeServerStream stream = null;
                 try
                 {
-                    stream = new NamedPipeServerStream(_pipeName, PipeDirection.InOut,
+                    stream = _pending = new NamedPipeServerStream(_pipeName, PipeDirection.InOut,
                         NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                     stream.WaitForConnectionAsync(_stop.Token).Wait();
                 }
@@ -181,6 +182,8 @@ namespace NamedPipeWrapper
         public void Stop()
         {
             _stop.Cancel();
+            // Mono does not end a waiting WaitForConnectionAsync on cancel; closing the pipe does.
+            _pending?.Dispose();
             lock (_connections)
             {
                 foreach (var connection in _connections)
