@@ -55,9 +55,9 @@ namespace AccountServer
                 {
                     return;
                 }
-                var body = context.Request.HttpMethod == "POST" ? Answer(context.Request) : "online";
-                var bytes = Encoding.UTF8.GetBytes(body);
-                context.Response.ContentType = body == "online" ? "text/plain" : "application/json";
+                var post = context.Request.HttpMethod == "POST";
+                var bytes = Encoding.UTF8.GetBytes(post ? Answer(context.Request) : "online");
+                context.Response.ContentType = post ? "application/json" : "text/plain";
                 context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                 context.Response.Close();
             }

@@ -19,14 +19,12 @@ namespace NamedPipeWrapper
         private static int lastId;
         private readonly PipeStream _stream;
 
-        public readonly int Id;
         public string Name { get; private set; }
 
         internal NamedPipeConnection(PipeStream stream)
         {
             _stream = stream;
-            Id = Interlocked.Increment(ref lastId);
-            Name = "Client " + Id;
+            Name = "Client " + Interlocked.Increment(ref lastId);
         }
 
         /// <summary>
@@ -61,7 +59,8 @@ namespace NamedPipeWrapper
             try
             {
                 var size = ReadExactly(4);
-                return size == null ? null : Encoding.UTF8.GetString(ReadExactly(BitConverter.ToInt32(size, 0)) ?? new byte[0]);
+                var bytes = size == null ? null : ReadExactly(BitConverter.ToInt32(size, 0));
+                return bytes == null ? null : Encoding.UTF8.GetString(bytes);
             }
             catch (Exception)
             {
@@ -96,13 +95,13 @@ namespace NamedPipeWrapper
                     _stream.Flush();
                 }
             }
-            catch (IOException)
+            catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException)
             {
                 Close();
             }
         }
 
-        public void Close()
+        internal void Close()
         {
             _stream.Dispose();
         }
@@ -235,11 +234,6 @@ namespace NamedPipeWrapper
         public void PushMessage(T message)
         {
             _connection.PushMessage(message);
-        }
-
-        public void Stop()
-        {
-            _connection.Close();
         }
     }
 }
