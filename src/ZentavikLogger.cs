@@ -12,7 +12,7 @@ namespace ixdaTia
     {
         public EventLog mainLog = new EventLog();
         private static ZentavikLogger instance;
-        private readonly bool loggerON;
+        private readonly bool loggerON = true;
 
         public static readonly log4net.ILog appINFO = log4net.LogManager.GetLogger("appINFO");
         public static readonly log4net.ILog netDEBUG = log4net.LogManager.GetLogger("netDEBUG");

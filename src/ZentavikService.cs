@@ -53,6 +53,7 @@ namespace ixdaTia
                         zentavikStatus = "Остановлена";
                         return zentavikStatus;
                     }
+                    zentavikStatus = "Работает";
                 }
             }
             return zentavikStatus;
@@ -91,7 +92,7 @@ namespace ixdaTia
                     ServiceController sc = new ServiceController("zentavik");
                     if (sc.Status == ServiceControllerStatus.Stopped)
                     {
-                        sc.ExecuteCommand((int)SimpleServiceCustomCommands.RestartWorker);
+                        sc.Start();
                     }
                     
                 }
