@@ -14,8 +14,8 @@ namespace ixdaTia
     public partial class App : Application
     {
         private NotifyIcon _notifyIcon;
-        private System.Drawing.Icon fv;
-        private System.Drawing.Icon fvd;
+        private System.Drawing.Icon favicon;
+        private System.Drawing.Icon faviconGray;
         private bool _isExit;
 
         public delegate void NextPrimeDelegate();
@@ -62,30 +62,30 @@ namespace ixdaTia
 
         public void notifyIconActive()
         {
-            if (fv == null)
+            if (favicon == null)
             {
 
-                fv = ixdaTia.Properties.Resources.favicon;
+                favicon = ixdaTia.Properties.Resources.favicon;
 
-                _notifyIcon.Icon = fv;
+                _notifyIcon.Icon = favicon;
             }
             else
             {
-                _notifyIcon.Icon = fv;
+                _notifyIcon.Icon = favicon;
             }
         }
 
         public void notifyIconOff()
         {
-            if (fvd == null)
+            if (faviconGray == null)
             {
-                fvd = ixdaTia.Properties.Resources.favicon_gray;
+                faviconGray = ixdaTia.Properties.Resources.favicon_gray;
 
-                _notifyIcon.Icon = fvd;
+                _notifyIcon.Icon = faviconGray;
             }
             else
             {
-                _notifyIcon.Icon = fvd;
+                _notifyIcon.Icon = faviconGray;
             }
         }
 
