@@ -32,7 +32,7 @@ namespace ixdaTia
         public static readonly DependencyProperty mainStatusTitleProperty = DependencyProperty.Register("mainStatusTitle", typeof(string), typeof(ZentavikViewModel), new PropertyMetadata("Устройство не защищено"));
         public static readonly DependencyProperty statusServiceTitleProperty = DependencyProperty.Register("statusServiceTitle", typeof(string), typeof(ZentavikViewModel), new PropertyMetadata("не работает"));
         public static readonly DependencyProperty wCounterProperty = DependencyProperty.Register("wCounter", typeof(string), typeof(ZentavikViewModel), new PropertyMetadata("0"));
-        public static readonly DependencyProperty lstrProperty = DependencyProperty.Register("lstr", typeof(string), typeof(ZentavikViewModel), new PropertyMetadata("T"));
+        public static readonly DependencyProperty loadingTitleProperty = DependencyProperty.Register("loadingTitle", typeof(string), typeof(ZentavikViewModel), new PropertyMetadata("T"));
         public static readonly DependencyProperty showLoadingProperty = DependencyProperty.Register("showLoading", typeof(Visibility), typeof(ZentavikViewModel), new PropertyMetadata(Visibility.Visible));
         public static readonly DependencyProperty showAuthProperty = DependencyProperty.Register("showAuth", typeof(Visibility), typeof(ZentavikViewModel), new PropertyMetadata(Visibility.Hidden));
         public static readonly DependencyProperty showStatusProperty = DependencyProperty.Register("showStatus", typeof(Visibility), typeof(ZentavikViewModel), new PropertyMetadata(Visibility.Hidden));
@@ -124,10 +124,10 @@ namespace ixdaTia
             get { return (string)GetValue(wCounterProperty); }
             set { SetValue(wCounterProperty, value); }
         }
-        public string lstr
+        public string loadingTitle
         {
-            get { return (string)GetValue(lstrProperty); }
-            set { SetValue(lstrProperty, value); }
+            get { return (string)GetValue(loadingTitleProperty); }
+            set { SetValue(loadingTitleProperty, value); }
         }
         public Visibility showLoading
         {
@@ -305,7 +305,7 @@ namespace ixdaTia
         DispatcherTimer dispatcherTimer = new DispatcherTimer();
         int ZentavikTime = 1;
         int diviser = 10;
-        int isOnlineConter = 3;
+        int onlineCheckInterval = 3;
         string currentStatus = "";
         public ZentavikViewModel()
         {
@@ -316,20 +316,20 @@ namespace ixdaTia
             // this.
             dispatcherTimer.Interval = new TimeSpan(0, 0, 0, 0, 1800);
             dispatcherTimer.Start();
-            lstr = "Загрузка";
+            loadingTitle = "Загрузка";
         }
         void dispatcherTimer_Tick(object sender, EventArgs e)
         {
-            // The online check runs every isOnlineConter ticks, and that gap changes with the
+            // The online check runs every onlineCheckInterval ticks, and that gap changes with the
             // result. After a success it becomes 40 ticks, about 72 s at 1.8 s per tick. After a
             // failure it becomes 5 ticks, about 9 s, so a lost connection is checked again sooner
             // than a working one.
-            if (ZentavikTime % isOnlineConter == 0)
+            if (ZentavikTime % onlineCheckInterval == 0)
             {
                 ZentavikModel.zentavikOnline();
                 if (ZentavikModel.Instance.getOnline())
                 {
-                    isOnlineConter = 40;
+                    onlineCheckInterval = 40;
                     isOnline = true;
                     if (this.statusSiteTitle != "онлайн") {
                         this.statusSiteTitle = "онлайн";
@@ -356,7 +356,7 @@ namespace ixdaTia
                     }
                 } else
                 {
-                    isOnlineConter = 5;
+                    onlineCheckInterval = 5;
                     isOnline = false;
                     if (this.statusSiteTitle != "нет подключения")
                     {
@@ -441,7 +441,7 @@ namespace ixdaTia
             {
                 ZentavikTime = 0;
             }
-            lstr = "Загрузка";
+            loadingTitle = "Загрузка";
             string newStatus = "loading";
             // When offline, the status screen is forced and the model status is not read. An auth
             // or loading screen is therefore replaced by the status panel as soon as a
