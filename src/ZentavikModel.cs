@@ -81,9 +81,7 @@ namespace ixdaTia
                 em.action = "changecounter";
                 em.mess = counter;
 
-                EventArgs ea = new EventArgs();
-
-                ModelChange(em, ea);
+                ModelChange(em, EventArgs.Empty);
             }
             workCounter = counter;
         }

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
-using ixdaTia;
 
 namespace ixdaTia
 {
@@ -266,7 +265,7 @@ namespace ixdaTia
         public void AuthUser(object parameter)
         {
             var pwd = ((PasswordBox)parameter).Password;
-            ZentavikModel.auth(this.ZentavikLoginBox, pwd.ToString(), this.ZentavikDeviceNameBox);
+            ZentavikModel.auth(this.ZentavikLoginBox, pwd, this.ZentavikDeviceNameBox);
             // The button stays disabled after a submit. Nothing in this class turns it back on.
             this.IsAuthButtonEnabled = false;
             ((PasswordBox)parameter).Password = "";
